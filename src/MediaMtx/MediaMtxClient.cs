@@ -13,12 +13,14 @@ namespace RalteVex.Recordings.MediaMtx;
 internal sealed class MediaMtxClient : IMediaMtxClient
 {
     private readonly HttpClient _httpClient;
+    private readonly HttpClient _downloadClient;
     private readonly Uri _apiBase;
     private readonly Uri _playbackBase;
 
     public MediaMtxClient(RecordingsHttpClients httpClients, IOptions<RecordingsOptions> options)
     {
         _httpClient = httpClients.Local;
+        _downloadClient = httpClients.Download;
         // Both bases end in a slash, so relative paths like "v3/paths/list" are appended to them
         // rather than replacing their last segment.
         _apiBase = LocalBaseUri(options.Value.ApiAddress);
@@ -71,7 +73,7 @@ internal sealed class MediaMtxClient : IMediaMtxClient
 
         // ResponseHeadersRead lets the clip stream into destination instead of being buffered
         // whole in memory first.
-        using var response = await _httpClient
+        using var response = await _downloadClient
             .GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellationToken)
             .ConfigureAwait(false);
         await EnsureSuccessAsync(response, "get", cancellationToken).ConfigureAwait(false);

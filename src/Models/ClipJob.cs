@@ -20,7 +20,7 @@ public sealed record ClipJob
     public Guid Id { get; init; }
 
     /// <summary>The request that registered this clip.</summary>
-    public ClipRequest Request { get; init; } = new();
+    public ClipRequest Request { get; init; } = new() { CameraId = string.Empty, EventId = string.Empty, EventTime = default };
 
     /// <summary>When the clip starts.</summary>
     public DateTimeOffset Start { get; init; }

@@ -16,7 +16,7 @@ public sealed record ClipResult
     /// <summary>
     /// Path of the finished clip, relative to the output directory.
     /// Only meaningful when <see cref="Outcome"/> is
-    /// <see cref="ClipOutcome.Succeeded"/>.
+    /// <see cref="ClipOutcome.Completed"/>.
     /// </summary>
     public string FilePath { get; init; } = string.Empty;
 

@@ -367,7 +367,7 @@ internal sealed class OnvifClient : IOnvifClient, IDisposable
                     Height: Int(Child(encoderElement, "Resolution"), "Height"),
                     FrameRate: Int(rateControl, "FrameRateLimit"),
                     BitrateKbps: Int(rateControl, "BitrateLimit"),
-                    KeyframeInterval: Int(videoConfig, "GovLength"),
+                    GovLength: Int(videoConfig, "GovLength"),
                     Element: new XElement(encoderElement));
             }
 

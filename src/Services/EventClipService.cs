@@ -314,7 +314,7 @@ internal sealed class EventClipService : IEventClipService
             var recorded = Coverage(spans, job.Start, job.End);
             // For example, with a 40 s clip, 39.2 s recorded is Complete and 38.9 s is Partial.
             // The one-second tolerance absorbs segment boundary offsets.
-            var outcome = recorded >= job.Duration - CoverageTolerance ? ClipOutcome.Complete : ClipOutcome.Partial;
+            var outcome = recorded >= job.Duration - CoverageTolerance ? ClipOutcome.Completed : ClipOutcome.Partial;
             var metadata = writeMetadata
                 ? WriteMetadata(job, filePath, start, end, recorded, outcome)
                 : null;
@@ -465,7 +465,7 @@ internal sealed class EventClipService : IEventClipService
         var request = result.Job.Request;
         switch (result.Outcome)
         {
-            case ClipOutcome.Complete or ClipOutcome.Partial:
+            case ClipOutcome.Completed or ClipOutcome.Partial:
                 _logger.LogInformation(
                     "Clip {Outcome}: camera {CameraId}, event {EventId}, {Recorded:0} s recorded, {Size} kB -> {File}",
                     result.Outcome, request.CameraId, request.EventId, result.Recorded.TotalSeconds,

@@ -494,7 +494,7 @@ internal sealed class RecordingManager : IRecordingManager
                 missing |= paths != null && path == null;
                 Update(
                     slot,
-                    path?.Online == true ? RecordingCameraState.Recording : RecordingCameraState.Starting,
+                    path?.Online == true ? RecordingCameraState.Recording : RecordingCameraState.Connecting,
                     path == null ? apiError : null,
                     path);
             }
