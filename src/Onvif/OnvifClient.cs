@@ -357,7 +357,7 @@ internal sealed class OnvifClient : IOnvifClient, IDisposable
             {
                 var rateControl = Child(encoderElement, "RateControl");
                 // GovLength is read from the H264 block when present, otherwise from MPEG4. With
-                // neither, KeyframeInterval is null.
+                // neither, GovLength is null.
                 var videoConfig = Child(encoderElement, "H264") ?? Child(encoderElement, "MPEG4");
 
                 encoder = new OnvifVideoEncoder(
