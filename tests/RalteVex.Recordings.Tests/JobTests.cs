@@ -46,13 +46,19 @@ public sealed class JobTests
         Assert.Equal(["RecordingMaintenanceService", "EventClipWorker"], host.Services.GetServices<IHostedService>().Select(x => x.GetType().Name));
 
         var manager = host.Services.GetRequiredService<IRecordingManager>();
-        var changed = new TaskCompletionSource<RecordingCameraStatusChangedEventArgs>();
-        manager.StatusChanged += (_, e) => changed.TrySetResult(e);
+        var changes = new Dictionary<string, TaskCompletionSource<RecordingCameraState>>
+        {
+            ["door"] = new(), ["yard"] = new(),
+        };
+        manager.StatusChanged += (_, e) => changes[e.Status.CameraId].TrySetResult(e.Status.State);
         await host.StartAsync();
-        var change = await changed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var door = await changes["door"].Task.WaitAsync(TimeSpan.FromSeconds(10));
+        // A camera change starts the next round at once, long before the interval is over.
+        manager.Configure([.. manager.Cameras, new RecordingCameraDefinition { Id = "yard", RtspUrl = "rtsp://camera.test/yard" }]);
+        var yard = await changes["yard"].Task.WaitAsync(TimeSpan.FromSeconds(10));
         await host.StopAsync();
 
-        Assert.Equal(RecordingCameraState.Connecting, change.Status.State);
+        Assert.Equal((RecordingCameraState.Connecting, RecordingCameraState.Connecting), (door, yard));
         Assert.Equal(Path.Combine(root, "storage", "clips"), manager.ClipsDirectory);
         Directory.Delete(root, recursive: true);
     }
