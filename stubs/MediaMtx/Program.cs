@@ -51,7 +51,6 @@ void Apply(Config next)
 {
     lock (paths)
     {
-        config = next;
         foreach (var (name, puller) in paths.ToList())
         {
             if (!next.Sources.TryGetValue(name, out var source) || source != puller.Source ||
