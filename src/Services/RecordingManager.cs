@@ -346,7 +346,7 @@ internal sealed class RecordingManager : IRecordingManager
         // Disk usage is enforced only after the recorder is configured, on the storage it now
         // writes to.
         _diskUsage = _storageGuard.Enforce(storage);
-        _error = _storageLocator.Problem;
+        _error = null;
         return true;
     }
 

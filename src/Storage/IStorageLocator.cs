@@ -9,6 +9,6 @@ internal interface IStorageLocator
     /// </summary>
     Task<StorageLocation> LocateAsync(LinuxIdentity identity, CancellationToken cancellationToken);
 
-    /// <summary>Why no storage could be found, or why recording fell back from USB storage, or null.</summary>
+    /// <summary>Why no storage could be found, or null.</summary>
     string? Problem { get; }
 }

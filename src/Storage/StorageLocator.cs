@@ -100,8 +100,8 @@ internal sealed class StorageLocator : IStorageLocator
         Directory.CreateDirectory(location.ClipsDirectory);
 
         // Cleared only once the directories exist, so a failure above leaves the previous reason
-        // in place; a USB fallback keeps its reason, so the status can say why.
-        Problem = _options.UsbStorage && location.MountPoint == null ? Problem : null;
+        // in place.
+        Problem = null;
 
         return location;
     }

@@ -219,7 +219,7 @@ public sealed class RuleTests
     }
 
     [Fact]
-    public async Task Usb_storage_that_cannot_be_mounted_falls_back_with_its_reason_or_stops_the_recorder()
+    public async Task Usb_storage_that_cannot_be_mounted_falls_back_without_an_error_or_stops_the_recorder_with_its_reason()
     {
         using var rig = new Rig(options => options.UsbStorage = true);
         var mountPoint = Path.Combine(rig.Root, "usb");
@@ -228,8 +228,7 @@ public sealed class RuleTests
         await rig.RoundAsync();
         Assert.Contains($"sudo -n mount -o uid=1000,gid=1000,umask=022,noatime /dev/sdb1 {mountPoint}", rig.Commands.Calls);
         var status = rig.Manager.GetStatus();
-        Assert.Equal((rig.Storage, false), (status.StorageDirectory, status.UsbDiskInUse));
-        Assert.Equal($"Mounting /dev/sdb1 at {mountPoint} did not succeed", status.Error);
+        Assert.Equal((rig.Storage, false, null), (status.StorageDirectory, status.UsbDiskInUse, status.Error));
 
         rig.Provider.GetRequiredService<IOptions<RecordingsOptions>>().Value.UsbFallbackToStorageDirectory = false;
         rig.Commands.Lsblk = """{"blockdevices": []}""";
