@@ -259,13 +259,13 @@ internal sealed class EventClipService : IEventClipService
             // a "Complete" clip would spend its one delivery while the rest of the range is minutes
             // away, and nothing would ever deliver again.
             var lastEnd = spans.Max(x => x.End);
-            // The job waits only while all four hold: the recording ends more than a second short
-            // of the range, less than TailGrace has passed since the due time, the job has not
-            // reached its give-up time, and the camera is still recording. If the camera has
-            // stopped, the recording will not grow, so the clip is cut from what exists and
-            // reported as Partial.
-            if (lastEnd < job.End - CoverageTolerance && now < job.DueAt + TailGrace && !giveUp &&
-                IsRecording(job.Request.CameraId))
+            // The job waits only while all three hold: the recording ends more than a second short
+            // of the range, the job has not reached its give-up time, and the camera is still
+            // recording or less than TailGrace has passed since the due time. Once a stopped camera
+            // is past TailGrace, the recording will not grow, so the clip is cut from what exists
+            // and reported as Partial.
+            if (lastEnd < job.End - CoverageTolerance && !giveUp &&
+                (IsRecording(job.Request.CameraId) || now < job.DueAt + TailGrace))
             {
                 return (null, $"Recorded only until {lastEnd:HH:mm:ss}");
             }

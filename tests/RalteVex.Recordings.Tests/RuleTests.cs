@@ -292,7 +292,7 @@ public sealed class RuleTests
     }
 
     [Fact]
-    public async Task Event_clip_waits_while_the_footage_is_being_written_then_is_cut_as_partial()
+    public async Task Event_clip_waits_while_the_camera_records_then_is_cut_as_partial_once_it_stopped()
     {
         using var rig = new Rig();
         rig.MediaMtx.Online["door"] = true;
@@ -307,7 +307,12 @@ public sealed class RuleTests
         var waiting = Assert.Single(rig.Clips.PendingJobs);
         Assert.Equal((1, "Recorded only until 10:00:20"), (waiting.Attempts, waiting.LastError));
 
-        rig.Time.Advance(TimeSpan.FromSeconds(30));
+        rig.Time.Advance(TimeSpan.FromSeconds(60));
+        await rig.Clips.ProcessDueJobsAsync();
+        Assert.Equal(2, Assert.Single(rig.Clips.PendingJobs).Attempts);
+
+        rig.MediaMtx.Online["door"] = false;
+        await rig.RoundAsync();
         await rig.Clips.ProcessDueJobsAsync();
         Assert.Equal(ClipOutcome.Partial, finished!.Outcome);
         Assert.Equal(TimeSpan.FromSeconds(65), finished.Recorded);
