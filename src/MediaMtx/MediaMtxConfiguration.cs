@@ -174,5 +174,5 @@ internal static class MediaMtxConfiguration
     }
 
     internal static string Duration(TimeSpan value) =>
-        string.Create(CultureInfo.InvariantCulture, $"{Math.Max(0, (long)Math.Round(value.TotalSeconds))}s");
+        string.Create(CultureInfo.InvariantCulture, $"{Math.Max(0, Math.Round(value.TotalSeconds, 3))}s");
 }
