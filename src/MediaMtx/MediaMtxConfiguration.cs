@@ -70,7 +70,7 @@ internal static class MediaMtxConfiguration
         builder.AppendLine("  record: true");
         builder.AppendLine($"  recordPath: {Quote(recordPath)}");
         builder.AppendLine("  recordFormat: fmp4");
-        // Every duration goes through Duration, so sub-second option values are rounded away.
+        // Every duration goes through Duration, which keeps sub-second values to the millisecond.
         builder.AppendLine($"  recordPartDuration: {Duration(options.PartDuration)}");
         builder.AppendLine($"  recordSegmentDuration: {Duration(options.SegmentDuration)}");
         builder.AppendLine($"  recordDeleteAfter: {Duration(options.RecordingRetention)}");
