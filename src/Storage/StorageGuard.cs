@@ -161,7 +161,7 @@ internal sealed class StorageGuard : IStorageGuard
     /// </summary>
     internal static IEnumerable<FileInfo> DeletionCandidates(StorageLocation location)
     {
-        var live = new List<FileInfo>();
+        var candidates = new List<FileInfo>();
 
         if (Directory.Exists(location.RecordingsDirectory))
         {
@@ -171,7 +171,7 @@ internal sealed class StorageGuard : IStorageGuard
 
                 // A camera with a single segment contributes nothing; with none, the count stays
                 // at zero rather than going negative.
-                live.AddRange(files.Take(Math.Max(0, files.Count - 1)));
+                candidates.AddRange(files.Take(Math.Max(0, files.Count - 1)));
             }
         }
 
@@ -179,10 +179,10 @@ internal sealed class StorageGuard : IStorageGuard
         {
             // Clips have no live segment to protect, so all of them are candidates alongside the
             // older camera segments.
-            live.AddRange(new DirectoryInfo(location.ClipsDirectory).EnumerateFiles("*.mp4", SearchOption.AllDirectories));
+            candidates.AddRange(new DirectoryInfo(location.ClipsDirectory).EnumerateFiles("*.mp4", SearchOption.AllDirectories));
         }
 
-        return live.OrderBy(static f => f.LastWriteTimeUtc);
+        return candidates.OrderBy(static f => f.LastWriteTimeUtc);
     }
 
     private void DeleteExpiredClips(string clipsDirectory)
