@@ -1,3 +1,5 @@
+using RalteVex.Recordings.MediaMtx;
+
 namespace RalteVex.Recordings.Storage;
 
 /// <summary>
@@ -10,7 +12,7 @@ internal sealed record StorageLocation(string Root, string? MountPoint)
     /// Both directories hang off the root, so switching between USB and device storage moves
     /// recordings and clips together.
     /// </summary>
-    public string RecordingsDirectory => Path.Combine(Root, "recordings");
+    public string RecordingsDirectory => Path.Combine(Root, MediaMtxConfiguration.RecordingsFolder);
 
-    public string ClipsDirectory => Path.Combine(Root, "clips");
+    public string ClipsDirectory => Path.Combine(Root, MediaMtxConfiguration.ClipsFolder);
 }
