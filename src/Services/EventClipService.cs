@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using RalteVex.Recordings.Models;
 using RalteVex.Recordings.MediaMtx;
+using RalteVex.Recordings.Storage;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 
@@ -382,7 +383,7 @@ internal sealed class EventClipService : IEventClipService
                 RelativePath = package + "/" + x.Name,
                 Package = package,
                 SizeBytes = x.Length,
-                Metadata = ReadMetadata(Path.ChangeExtension(x.FullName, ".json"))
+                Metadata = ReadMetadata(Path.ChangeExtension(x.FullName, StorageGuard.ClipMetadataExtension))
             })
             .ToList();
     }
@@ -556,7 +557,7 @@ internal sealed class EventClipService : IEventClipService
             Outcome = outcome,
             Metadata = request.Metadata ?? new Dictionary<string, string>()
         };
-        var path = Path.ChangeExtension(filePath, ".json");
+        var path = Path.ChangeExtension(filePath, StorageGuard.ClipMetadataExtension);
         File.WriteAllText(path, JsonSerializer.Serialize(metadata, MetadataJsonOptions));
         return path;
     }
